@@ -69,7 +69,7 @@ namespace GoofySounds
         }
 
         /// <summary>Clip silencieux de 10 ms.</summary>
-        private static AudioClip Silence
+        internal static AudioClip Silence
         {
             get
             {
