@@ -22,7 +22,7 @@ public class Sound
     }
 }
 
-public enum EnemyState { Spawn, Idle, Roaming, Investigate, Chase, Despawn }
+public enum EnemyState { Roaming, Chase }
 
 public class Enemy : MonoBehaviour
 {
@@ -68,7 +68,7 @@ public class EnemyRodeur : MonoBehaviour
 
 public class EnemyCeilingEye : MonoBehaviour
 {
-    public enum State { Idle, Stare, AttachPlayer }
+    public enum State { Idle, AttachPlayer }
 
     public State currentState;
     public Sound soundStare;
@@ -76,7 +76,7 @@ public class EnemyCeilingEye : MonoBehaviour
 
 public class EnemySlowMouth : MonoBehaviour
 {
-    public enum State { Idle, Attack, Possession, GoBackHome }
+    public enum State { Idle, Possession, GoBackHome }
 
     public State currentState;
     public Sound soundSpew;

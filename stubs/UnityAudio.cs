@@ -9,7 +9,7 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, MPEG, OGGVORBIS, WAV }
+    public enum AudioType { MPEG, OGGVORBIS, WAV }
 
     public sealed class AudioClip : Object
     {
@@ -51,7 +51,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, DataProcessingError }
 
         internal string uri;
         internal AudioType type;
