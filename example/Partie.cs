@@ -95,8 +95,8 @@ public class Partie
     private void JouerSon(string nom, string champ)
     {
         var go = _enJeu[nom];
-        var comportement = go.GetComponentsInChildren<MonoBehaviour>(true).First(c => c.GetType().GetField(champ) != null);
-        ((Sound)comportement.GetType().GetField(champ).GetValue(comportement)).Play(go.transform.position);
+        go.GetComponentsInChildren<MonoBehaviour>(true).Select(c => c.GetType().GetField(champ)?.GetValue(c)).OfType<Sound>().First()
+            .Play(go.transform.position);
     }
 
     private void ChangerEtat(GameObject go, string etat)
