@@ -411,12 +411,10 @@ namespace GoofySounds
                 {
                     bool suitJoueur = SightSounds.OnEnemyAction(target.EnemyId, regle);
                     var reglagesMonstre = MonsterSettings.Get(target.Enemy);
-                    bool monsterActif = reglagesMonstre.Actif.Value;
                     // On ne touche pas au son du jeu si le monstre n'est pas active : il continue à tout faire
-                    if (regle.Remplace && monsterActif)
+                    if (regle.Remplace && reglagesMonstre.Actif.Value)
                     {
-                        bool joue = suitJoueur || IsEnemyPlaying(target.EnemyId);
-                        if (joue) return new Decision { Clip = Silence, Reglages = reglagesMonstre };
+                        if (suitJoueur || IsEnemyPlaying(target.EnemyId)) return new Decision { Clip = Silence, Reglages = reglagesMonstre };
                     }
                     return null;  // son laisse
                 }

@@ -66,7 +66,7 @@ internal static class EnemyMusic
                 Mixer = mixer,
                 Dossier = "_musique",
                 Actif = () => ceilingEye != null && ceilingEye.currentState == EnemyCeilingEye.State.AttachPlayer,
-                Suivre = () => centre != null ? centre : (ceilingEye != null ? (Transform)ceilingEye.transform : null)
+                Suivre = () => centre != null ? centre : (ceilingEye != null ? ceilingEye.transform : null)
             });
             // Without this return, an enemy with an eye could also register as a spewer and its
             // entry would be overwritten under the same id.

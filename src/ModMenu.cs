@@ -77,11 +77,8 @@ internal static class ModMenu
         // of an empty page.
         if (monstres.Count == 0)
             page.AddElementToScrollView(sv => MenuAPI.CreateREPOLabel("Lance une partie pour détecter les monstres", sv, Vector2.zero).rectTransform);
-        foreach (var m in monstres)
+        foreach (var monstre in monstres)
         {
-            // A per-iteration copy is kept for the lambdas, which run later when the button is
-            // created and when it is clicked.
-            var monstre = m; // capture propre à chaque tour de boucle pour la lambda
             page.AddElementToScrollView(sv => MenuAPI.CreateREPOButton(
                                                 MonsterButtonText(monstre), () => OpenMonsterPage(monstre), sv, Vector2.zero).rectTransform);
         }
