@@ -284,17 +284,17 @@ namespace GoofySounds
                         is IEnumerable<EnemySetup> liste) setups.AddRange(liste);
                 }
 
-                FieldInfo fSpawnObjects = AccessTools.Field(typeof(EnemySetup), "spawnObjects");
+                FieldInfo spawnObjectsField = AccessTools.Field(typeof(EnemySetup), "spawnObjects");
 
                 foreach (EnemySetup setup in setups.Where(s => s != null).Distinct())
                 {
-                    if (!(fSpawnObjects?.GetValue(setup) is System.Collections.IEnumerable spawnList)) continue;
-                    foreach (object so in spawnList)
+                    if (!(spawnObjectsField?.GetValue(setup) is IEnumerable spawnList)) continue;
+                    foreach (object spawnObject in spawnList)
                     {
-                        if (so == null) continue;
-                        PropertyInfo pPrefab = AccessTools.Property(so.GetType(), "Prefab");
+                        if (spawnObject == null) continue;
+                        PropertyInfo prefabProperty = AccessTools.Property(spawnObject.GetType(), "Prefab");
                         GameObject prefab = null;
-                        try { prefab = pPrefab?.GetValue(so) as GameObject; } catch { }
+                        try { prefab = prefabProperty?.GetValue(spawnObject) as GameObject; } catch { }
                         if (prefab == null) continue;
 
                         EnemyParent parent = prefab.GetComponentInChildren<EnemyParent>(true);
@@ -306,7 +306,7 @@ namespace GoofySounds
                         if (KnownEnemies.Contains(monstre) &&
                             File.Exists(Path.Combine(SonsRoot, monstre, "_sons_disponibles.txt"))) continue;
 
-                        var champs = new SortedSet<string>(FindSounds(prefab).Select(x => x.Item2));
+                        var champs = new SortedSet<string>(FindSounds(prefab).Select(x => x.field));
                         EnsureEnemyFolder(monstre, champs);
                     }
                 }

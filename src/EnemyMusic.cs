@@ -127,14 +127,14 @@ internal static class EnemyMusic
             catch { envie = false; } // un ennemi démonté entre deux tours : on arrête
             // Suivre is only called when the music is wanted, so a torn-down enemy never has its
             // transform read needlessly.
-            var pos = envie ? e.Suivre() : null;
-            if (envie && pos != null && pos.gameObject.activeInHierarchy)
+            var suivre = envie ? e.Suivre() : null;
+            if (envie && suivre != null && suivre.gameObject.activeInHierarchy)
             {
                 // A new clip starts when nothing is playing or the last one ended naturally.
                 // Otherwise the current clip keeps playing and only its position and settings
                 // follow the target.
-                if (e.Source == null || e.Source.clip == null || !e.Source.isPlaying) Next(e, reglages, pos);
-                else SoundController.AttachPerso(e.Source, e.Source.clip, reglages, pos); // on le suit
+                if (e.Source == null || e.Source.clip == null || !e.Source.isPlaying) Next(e, reglages, suivre);
+                else SoundController.AttachPerso(e.Source, e.Source.clip, reglages, suivre); // on le suit
             }
             else if (e.Source != null) Stop(e);
         }
